@@ -268,9 +268,9 @@ namespace edkoko
       var finder = new WindowFinder();
 
       // With reuse, a matching window that already exists is brought to the front and its pid is
-      // returned.
+      // returned. A running instance listens on its own port, not on the new one, so any port fits.
       if (reuse) {
-        result = finder.Find(product, wc, wt, fp);
+        result = finder.Find(product, wc, wt, -1);
       }
 
 			// return pid if app exists

@@ -89,6 +89,7 @@ namespace velteren
                 lock (lockObject)
                 {
                     List<string> errMsgs = this.edUrl.errorMessages;
+                    this.edApp = null;
                     foreach (EdApp impl in EdApp.Impls())
                     {
                         if (this.edUrl.GetProtocol().StartsWith(impl.GetProtocol()))
@@ -118,7 +119,7 @@ namespace velteren
                         MessageBox.Show(msgBuilder.ToString(), Application.ProductName + " Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     }
 
-                    if (this.edUrl.isStartingOk)
+                    if (this.edUrl.isStartingOk && this.edApp != null)
                     {
                         if (Log.IsDebugEnabled)
                         {
