@@ -16,6 +16,11 @@ namespace velteren
             return string.Join("&", request.Substring(request.IndexOf('?') + 1).Split('&').OrderBy(p => p));
         }
 
+        private static string TempHome()
+        {
+            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+        }
+
         private static Process StartOpener(string home, string link)
         {
             var startInfo = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "velteren.exe") + "\" \"" + link + "\"") { UseShellExecute = false };
@@ -26,7 +31,7 @@ namespace velteren
         [Fact]
         public void LinkStartsTheApplicationAndOpensTheRequestInIt()
         {
-            var home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            var home = TempHome();
             using (var opener = StartOpener(home, "edrewe://open?berater=1&mandant=2&wirtschaftsjahr=1.1.2024"))
             {
                 try
@@ -48,18 +53,14 @@ namespace velteren
         [Fact]
         public void LinkWithoutParametersStartsTheApplicationAndEndsTheOpener()
         {
-            var home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            var home = TempHome();
             try
             {
                 using (var opener = StartOpener(home, "edlohn://"))
                 {
                     Assert.True(opener.WaitForExit(60000));
                 }
-                for (var waited = 0; waited < 60000 && !Directory.Exists(Path.Combine(home, ".edlohn")); waited += 100)
-                {
-                    System.Threading.Thread.Sleep(100);
-                }
-                Assert.True(Directory.Exists(Path.Combine(home, ".edlohn")));
+                WaitForFile(home, "edlohn", "*.pid");
             }
             finally
             {

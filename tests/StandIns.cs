@@ -31,23 +31,32 @@ namespace edkoko
         }
 
         /// <summary>
-        /// The first request that a stand-in of the product under home received, and the stand-in's pid;
+        /// The first file of the pattern, not empty, that a stand-in of the product writes under home;
         /// waits up to a minute, handling the messages of this thread's windows meanwhile.
         /// </summary>
-        internal static Tuple<int, string> WaitForRequest(string home, string product)
+        internal static string WaitForFile(string home, string product, string pattern)
         {
+            var dir = Path.Combine(home, "." + product);
             for (var waited = 0; waited < 60000; waited += 100)
             {
                 Application.DoEvents();
-                var requests = Directory.Exists(Path.Combine(home, "." + product))
-                    ? Directory.GetFiles(Path.Combine(home, "." + product), "*.requests").FirstOrDefault() : null;
-                if (requests != null && File.ReadAllText(requests).Length > 0)
+                var file = Directory.Exists(dir) ? Directory.GetFiles(dir, pattern).FirstOrDefault(f => new FileInfo(f).Length > 0) : null;
+                if (file != null)
                 {
-                    return Tuple.Create(int.Parse(Path.GetFileNameWithoutExtension(requests)), File.ReadAllLines(requests)[0]);
+                    return file;
                 }
                 Thread.Sleep(100);
             }
-            throw new TimeoutException("No request reached " + product);
+            throw new TimeoutException("No " + pattern + " of " + product);
+        }
+
+        /// <summary>
+        /// The first request that a stand-in of the product under home received, and the stand-in's pid.
+        /// </summary>
+        internal static Tuple<int, string> WaitForRequest(string home, string product)
+        {
+            var requests = WaitForFile(home, product, "*.requests");
+            return Tuple.Create(int.Parse(Path.GetFileNameWithoutExtension(requests)), File.ReadAllLines(requests)[0]);
         }
 
         internal static int Count(string product)
