@@ -117,7 +117,7 @@ static int find_key(char **lines, int n, const char *section, const char *key, i
 		}
 		if (!in)
 			continue;
-		if (*trim(lines[i]))
+		if (lines[i][strspn(lines[i], " \t")])
 			*end = i + 1;
 		if ((value = key_value(lines[i], key))) {
 			free(value);
