@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -17,6 +18,14 @@ namespace edkoko
             Assert.Equal(Tuple.Create(pid, "/open?berater=3"), WaitForRequest(Home, "edlohn"));
             Assert.Equal(-1, AppCaller.CallLohnPid(pid, "/close"));
             Assert.Equal(-1, AppCaller.CallLohnPid(-1, "/open?berater=3"));
+
+            // An instance that has ended: first its pid file stays behind, then it is gone too.
+            var instance = Process.GetProcessById(pid);
+            instance.Kill();
+            instance.WaitForExit();
+            Assert.Equal(-1, AppCaller.CallLohnPid(pid, "/open?berater=3"));
+            File.Delete(Jpf.GetPidFilePath("edlohn", pid));
+            Assert.Equal(-1, AppCaller.CallLohnPid(pid, "/open?berater=3"));
         }
 
         [Fact]
@@ -28,6 +37,10 @@ namespace edkoko
             Assert.Equal(1, Count("edlohn"));
             Assert.Equal(0, AppCaller.CallLohn("/open?mandant=4"));
             Assert.Equal(Tuple.Create(pid, "/open?mandant=4"), WaitForRequest(Home, "edlohn"));
+
+            var newPid = AppStarter.StartLohnNew(JnlpUrl);
+            Assert.True(newPid > 0 && newPid != pid);
+            WaitForFile(Home, "edlohn", newPid + ".pid");
         }
 
         [Fact]

@@ -73,14 +73,19 @@ namespace velteren
         public void FurtherLinkHandedOverByCopyDataIsOpened()
         {
             var link = Marshal.StringToHGlobalAnsi("edrewe://open?berater=5&mandant=6");
+            // Comes while the first link is still being opened.
+            var laterLink = Marshal.StringToHGlobalAnsi("edrewe://open?berater=7&mandant=8");
             var copyData = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(MessageHandler.COPYDATASTRUCT)));
             try
             {
                 using (var opener = new EdAppOpener())
                 {
-                    Marshal.StructureToPtr(new MessageHandler.COPYDATASTRUCT { dwData = (IntPtr)2, cbData = 34, lpData = link }, copyData, false);
-                    var message = Message.Create(opener.Handle, MessageHandler.WM_COPYDATA, IntPtr.Zero, copyData);
-                    typeof(EdAppOpener).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(opener, new object[] { message });
+                    foreach (var handedOver in new[] { link, laterLink })
+                    {
+                        Marshal.StructureToPtr(new MessageHandler.COPYDATASTRUCT { dwData = (IntPtr)2, cbData = 34, lpData = handedOver }, copyData, false);
+                        var message = Message.Create(opener.Handle, MessageHandler.WM_COPYDATA, IntPtr.Zero, copyData);
+                        typeof(EdAppOpener).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(opener, new object[] { message });
+                    }
 
                     Assert.Equal("berater=5&mandant=6", SortedParameters(WaitForRequest(Home, "edrewe").Item2));
                     for (var waited = 0; waited < 10000 && opener.Visible; waited += 10)
@@ -94,6 +99,7 @@ namespace velteren
             {
                 Marshal.FreeHGlobal(copyData);
                 Marshal.FreeHGlobal(link);
+                Marshal.FreeHGlobal(laterLink);
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Threading.Tasks;
 using System.Net.Http;
 using edkoko.Services;
@@ -13,14 +14,15 @@ namespace edkoko
 		/// </summary>
 		public static int CallAppPid(string product, int pid, string reqStr)
 		{
-			// -1 is the failure value from AppStarter, so no pid file is looked up for it.
-			if (pid == -1) {
+			// -1 is the failure value from AppStarter, so no pid file is looked up for it. An instance
+			// that has ended has no pid file.
+			if (pid == -1 || !File.Exists(Jpf.GetPidFilePath(product, pid))) {
 				return -1;
 			}
 			var param = new Jpf(Jpf.GetPidFilePath(product, pid));
 			var h = param.ReadByKey("hostname", "???");
 			var p = 8080;
-			int.TryParse(param.ReadByKey("port", "???"), out p);
+			p = int.TryParse(param.ReadByKey("port", "???"), out var port) ? port : p;
 			return ProcessRequest(h, p, reqStr);
 		}
 
@@ -47,8 +49,12 @@ namespace edkoko
 		private static int ProcessRequest(string host, int port, string reqStr)
 		{
 			// Blocks the calling thread until the response arrives. Callers get a plain int, not a
-			// task.
-			return DoRequest(host, port, reqStr).GetAwaiter().GetResult();
+			// task. A refused connection (nothing listens on the port) gives -1, as an error status does.
+			try {
+				return DoRequest(host, port, reqStr).GetAwaiter().GetResult();
+			} catch (HttpRequestException) {
+				return -1;
+			}
 		}
 
 		private static async Task<int> DoRequest(string host, int port, string reqStr)

@@ -278,7 +278,8 @@ namespace edkoko
 				return result;
 			}
 
-			if (Spawn(command, args, true) < 0) {
+			var spawned = Spawn(command, args, true);
+			if (spawned < 0) {
 				return -1;
 			}
 
@@ -292,6 +293,9 @@ namespace edkoko
           }
         } while (result < 0 && AskForWaiting(product + " ist noch nicht gestartet. Wollen Sie weiter warten?",
                   "Starte " + product + " ..."));
+      } else {
+        // Without reuse the started process's pid is the result.
+        result = spawned;
       }
 
 			return result;

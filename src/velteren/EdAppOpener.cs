@@ -222,7 +222,11 @@ namespace velteren
                 {
                     case 2:
                         var url = Marshal.PtrToStringAnsi(cds.lpData);
-                        this.edUrl = new EdUrl(url);
+                        // The running worker and its completion read edUrl: it stays until they are done.
+                        if (!this.backgroundWorker.IsBusy)
+                        {
+                            this.edUrl = new EdUrl(url);
+                        }
                         this.StartEdAppWithUrl();
                         break;
                     default:

@@ -69,7 +69,7 @@ namespace velteren
                     }
                 }
 
-                edkoko.AppStarter.SetCalcHeapSize(IsParamSet(PARAM_CALC_HEAP_SIZE) ? Boolean.Parse(GetValue(PARAM_CALC_HEAP_SIZE)) : false);
+                edkoko.AppStarter.SetCalcHeapSize(IsParamSet(PARAM_CALC_HEAP_SIZE) ? Boolean.TryParse(GetValue(PARAM_CALC_HEAP_SIZE), out var calcHeapSize) && calcHeapSize : false);
 
                 if (Log.IsDebugEnabled)
                 {
@@ -171,7 +171,7 @@ namespace velteren
                     {
                         if (!string.IsNullOrEmpty(this.parameters2value[p].value))
                         {
-                            builder.Append(cnt == 0 ? "?" : "&").Append(p).Append("=").Append(this.parameters2value[p].value);
+                            builder.Append(cnt == 0 ? "?" : "&").Append(p).Append("=").Append(Uri.EscapeDataString(this.parameters2value[p].value));
                             cnt++;
                         }
                     }
@@ -201,7 +201,7 @@ namespace velteren
                 if (!string.IsNullOrEmpty(qryStr))
                 {
                     var queryParams = System.Web.HttpUtility.ParseQueryString(qryStr);
-                    foreach (string key in queryParams.AllKeys)
+                    foreach (string key in queryParams.AllKeys.Where(k => k != null))
                     {
                         this.parameters2value.Add(key, new Value(queryParams[key]));
                     }
