@@ -35,11 +35,11 @@ namespace velteren
 
             this.ParseQueryString(url);
 
-            var index0fPos = url.IndexOf("://");
+            var protocolSeparatorPos = url.IndexOf("://");
             // eksys://open?key=value corresponds to eksys:///open?key=value
-            string protocol = url.Substring(0, index0fPos).ToLower();
+            string protocol = url.Substring(0, protocolSeparatorPos).ToLower();
             this.parameters2value.Add(PROTOCOL, new Value(protocol));
-            var qry = url.Substring(index0fPos + 3);
+            var qry = url.Substring(protocolSeparatorPos + 3);
 
             qry = qry != null && !qry.StartsWith(SLASH) ? SLASH + qry : qry;
 
