@@ -61,10 +61,10 @@ namespace edkoko
 		{
 			var result = -1;
 			using (var httpClient = new HttpClient()) {
-				var sb = "http://" + host + ":" + port + reqStr;
+				var url = "http://" + host + ":" + port + reqStr;
 				var request = new HttpRequestMessage {
 					Method = HttpMethod.Get,
-					RequestUri = new Uri(sb)
+					RequestUri = new Uri(url)
 				};
 
 				using (var response = await httpClient.SendAsync(request)) {
