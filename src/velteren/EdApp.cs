@@ -33,8 +33,8 @@ namespace velteren
     /// </summary>
     public bool IsProcessRunning(int pid)
     {
-      var procsName = Process.GetProcesses();
-      foreach (var proc in procsName) {
+      var processes = Process.GetProcesses();
+      foreach (var proc in processes) {
         if (proc.Id == pid) {
           // Refresh is needed so that MainWindowTitle and MainWindowHandle are read fresh and not
           // from cached values.
