@@ -281,12 +281,12 @@ namespace velteren
             this.OpenUrlDialog();
         }
 
-        private void EdreweStarter_DoubleClick(object sender, EventArgs e)
+        private void EdAppOpener_DoubleClick(object sender, EventArgs e)
         {
             this.OpenUrlDialog();
         }
 
-        private void Edopener_FormClosing(object sender, FormClosingEventArgs e)
+        private void EdAppOpener_FormClosing(object sender, FormClosingEventArgs e)
         {
             // close is only possible with doClose
             if (!this.doClose && e.CloseReason == CloseReason.UserClosing)
@@ -413,8 +413,8 @@ namespace velteren
             this.Name = "EdAppOpener";
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             this.Text = "solvaria-opener";
-            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.Edopener_FormClosing);
-            this.DoubleClick += new System.EventHandler(this.EdreweStarter_DoubleClick);
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.EdAppOpener_FormClosing);
+            this.DoubleClick += new System.EventHandler(this.EdAppOpener_DoubleClick);
             this.contextMenuStrip.ResumeLayout(false);
             this.ResumeLayout(false);
             this.PerformLayout();
